@@ -6,7 +6,6 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 using MQTTnet;
 using MQTTnet.Protocol;
-using MQTTnet.Server;
 using Newtonsoft.Json;
 
 namespace VirtualSerialTcpBridge
