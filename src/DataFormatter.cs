@@ -11,6 +11,11 @@ namespace VirtualSerialTcpBridge
     public static class DataFormatter
     {
         /// <summary>
+        /// The format the bridges log data lines in, set by MainForm from AppConfig.ShowHexDump.
+        /// </summary>
+        public static bool ShowHexDump { get; set; } = true;
+
+        /// <summary>
         /// 格式化数据为16进制显示格式，每行16字节
         /// </summary>
         public static string ToHexDump(byte[] data, int maxBytes = 256)

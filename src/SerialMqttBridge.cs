@@ -159,7 +159,7 @@ namespace VirtualSerialTcpBridge
                                     // WriteTimeout of 1000 ms passes; the catch below reports it.
                                     serialPort.Write(payload, 0, payload.Length);
                                     
-                                    var logMessage = DataFormatter.FormatDataLog("MQTT->串口", payload, true);
+                                    var logMessage = DataFormatter.FormatDataLog("MQTT->串口", payload, DataFormatter.ShowHexDump);
                                     OnDataReceived?.Invoke(logMessage);
                                 }
                             }
@@ -247,7 +247,7 @@ namespace VirtualSerialTcpBridge
                             // 发布到MQTT
                             await PublishToMqtt(data);
                             
-                            var logMessage = DataFormatter.FormatDataLog("串口->MQTT", data, true);
+                            var logMessage = DataFormatter.FormatDataLog("串口->MQTT", data, DataFormatter.ShowHexDump);
                             OnDataReceived?.Invoke(logMessage);
                         }
                     }

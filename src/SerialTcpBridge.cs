@@ -194,7 +194,7 @@ namespace VirtualSerialTcpBridge
                                 
                                 await tcpStream.WriteAsync(data, 0, bytesRead, token);
                                 
-                                string log = DataFormatter.FormatDataLog("串口->TCP", data, true);
+                                string log = DataFormatter.FormatDataLog("串口->TCP", data, DataFormatter.ShowHexDump);
                                 OnDataReceived?.Invoke(log);
                             }
                         }
@@ -242,7 +242,7 @@ namespace VirtualSerialTcpBridge
                                 
                                 serialPort.Write(data, 0, bytesRead);
                                 
-                                string log = DataFormatter.FormatDataLog("TCP->串口", data, true);
+                                string log = DataFormatter.FormatDataLog("TCP->串口", data, DataFormatter.ShowHexDump);
                                 OnDataReceived?.Invoke(log);
                             }
                         }
