@@ -83,11 +83,13 @@ namespace VirtualSerialTcpBridge
         }
 
         /// <summary>
-        /// Empty body: the context string is accepted and discarded, so the calls to it have no
-        /// effect.
+        /// Writes one line to standard output, since its first call comes before InitializeComponent
+        /// creates the log box.
         /// </summary>
         private void LogConfigInfo(string context)
         {
+            Console.WriteLine($"[{context}] 配置文件: {ConfigManager.GetConfigFilePath()}, 存在: {ConfigManager.ConfigFileExists()}, " +
+                $"自动恢复: {appConfig.AutoStartLastBridges}, 已保存桥接: {appConfig.SavedBridges.Length}");
         }
 
         private void InitializeComponent()
@@ -245,7 +247,7 @@ namespace VirtualSerialTcpBridge
 
         private void ShowHexDumpCheckBox_CheckedChanged(object sender, EventArgs e)
         {
-            appConfig.ShowHexDump = showHexDumpCheckBox.Checked;
+            DataFormatter.ShowHexDump = appConfig.ShowHexDump = showHexDumpCheckBox.Checked;
             SaveCurrentConfig();
             LogMessage($"数据显示格式已切换为: {(appConfig.ShowHexDump ? "HexDump" : "简单")}格式");
         }
@@ -268,7 +270,7 @@ namespace VirtualSerialTcpBridge
                         {
                             var bridge = serialManager.GetBridge(config.ComPortName);
                             bridge.OnStatusChanged += LogMessage;
-                            bridge.OnDataReceived += (msg) => LogMessage(msg);
+                            bridge.OnDataReceived += (msg) => { if (appConfig.ShowDataPreview) LogMessage(msg); };
                             
                             UpdateBridgeList();
                             LogMessage($"✓ TCP桥接创建成功！");
@@ -306,7 +308,7 @@ namespace VirtualSerialTcpBridge
                         {
                             var bridge = serialManager.GetBridge(config.ComPortName);
                             bridge.OnStatusChanged += LogMessage;
-                            bridge.OnDataReceived += (msg) => LogMessage(msg);
+                            bridge.OnDataReceived += (msg) => { if (appConfig.ShowDataPreview) LogMessage(msg); };
                             
                             UpdateBridgeList();
                             LogMessage($"✓ MQTT桥接创建成功！");
@@ -329,12 +331,9 @@ namespace VirtualSerialTcpBridge
         {
             if (bridgeListBox.SelectedItem != null)
             {
-                string selectedItem = bridgeListBox.SelectedItem.ToString();
-                string[] parts = selectedItem.Split(' ');
-                // The port is taken as the text before the first space of the list entry, which
-                // UpdateBridgeList formats as "{Imei}-{ComPortName} …"; the extracted key
-                // therefore includes the IMEI prefix.
-                string comPort = parts[0];
+                // UpdateBridgeList lists the bridges in the manager's order, so the selected index
+                // names the bridge whatever its IMEI prefix holds.
+                string comPort = serialManager.GetActiveBridges()[bridgeListBox.SelectedIndex].Config.ComPortName;
                 
                 if (MessageBox.Show($"确定要删除桥接 {comPort} 吗？", "确认删除", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                 {
@@ -354,6 +353,7 @@ namespace VirtualSerialTcpBridge
         private void LoadConfigToUI()
         {
             showHexDumpCheckBox.Checked = appConfig.ShowHexDump;
+            DataFormatter.ShowHexDump = appConfig.ShowHexDump;
         }
 
         private void SaveCurrentConfig()
@@ -406,7 +406,7 @@ namespace VirtualSerialTcpBridge
                             foreach (var bridge in serialManager.GetActiveBridges())
                             {
                                 bridge.OnStatusChanged += LogMessage;
-                                bridge.OnDataReceived += (msg) => LogMessage(msg);
+                                bridge.OnDataReceived += (msg) => { if (appConfig.ShowDataPreview) LogMessage(msg); };
                             }
                             
                             UpdateBridgeList();
@@ -424,7 +424,7 @@ namespace VirtualSerialTcpBridge
                         foreach (var bridge in serialManager.GetActiveBridges())
                         {
                             bridge.OnStatusChanged += LogMessage;
-                            bridge.OnDataReceived += (msg) => LogMessage(msg);
+                            bridge.OnDataReceived += (msg) => { if (appConfig.ShowDataPreview) LogMessage(msg); };
                         }
                         
                         UpdateBridgeList();
