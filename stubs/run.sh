@@ -12,7 +12,7 @@ if [ ! -f "$shim" ] || [ "$here/ptyshim.c" -nt "$shim" ]; then
 fi
 
 pids=()
-trap '[ ${#pids[@]} -eq 0 ] || kill "${pids[@]}" 2>/dev/null' EXIT
+trap '[ ${#pids[@]} -eq 0 ] || { kill "${pids[@]}"; wait; } 2>/dev/null' EXIT
 
 if [ ! -e /dev/ttyUSB90 ] || [ ! -e /dev/ttyUSB91 ]; then
   rm -f /dev/ttyUSB90 /dev/ttyUSB91

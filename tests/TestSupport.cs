@@ -34,6 +34,7 @@ namespace VirtualSerialTcpBridge.Tests
             string folder = Path.Combine(Path.GetTempPath(), "bridge-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
+            Application.DoEvents(); // connects to the display now, before any bridge thread runs
         }
 
         /// <summary>
