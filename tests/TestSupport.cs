@@ -147,7 +147,7 @@ namespace VirtualSerialTcpBridge.Tests
         }
 
         /// <summary>
-        /// Runs a command-line MQTT client and returns what it prints.
+        /// Starts a program with its standard output redirected to the test.
         /// </summary>
         public static Process Start(string file, string arguments)
         {
