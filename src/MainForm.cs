@@ -270,7 +270,7 @@ namespace VirtualSerialTcpBridge
                         {
                             var bridge = serialManager.GetBridge(config.ComPortName);
                             bridge.OnStatusChanged += LogMessage;
-                            bridge.OnDataReceived += (msg) => { if (appConfig.ShowDataPreview) LogMessage(msg); };
+                            bridge.OnDataReceived += LogDataLine;
                             
                             UpdateBridgeList();
                             LogMessage($"✓ TCP桥接创建成功！");
@@ -308,7 +308,7 @@ namespace VirtualSerialTcpBridge
                         {
                             var bridge = serialManager.GetBridge(config.ComPortName);
                             bridge.OnStatusChanged += LogMessage;
-                            bridge.OnDataReceived += (msg) => { if (appConfig.ShowDataPreview) LogMessage(msg); };
+                            bridge.OnDataReceived += LogDataLine;
                             
                             UpdateBridgeList();
                             LogMessage($"✓ MQTT桥接创建成功！");
@@ -406,7 +406,7 @@ namespace VirtualSerialTcpBridge
                             foreach (var bridge in serialManager.GetActiveBridges())
                             {
                                 bridge.OnStatusChanged += LogMessage;
-                                bridge.OnDataReceived += (msg) => { if (appConfig.ShowDataPreview) LogMessage(msg); };
+                                bridge.OnDataReceived += LogDataLine;
                             }
                             
                             UpdateBridgeList();
@@ -424,7 +424,7 @@ namespace VirtualSerialTcpBridge
                         foreach (var bridge in serialManager.GetActiveBridges())
                         {
                             bridge.OnStatusChanged += LogMessage;
-                            bridge.OnDataReceived += (msg) => { if (appConfig.ShowDataPreview) LogMessage(msg); };
+                            bridge.OnDataReceived += LogDataLine;
                         }
                         
                         UpdateBridgeList();
@@ -466,6 +466,15 @@ namespace VirtualSerialTcpBridge
             }
 
             RefreshPortsDisplay();
+        }
+
+        /// <summary>
+        /// Data lines from the bridges go to the log only while ShowDataPreview is on.
+        /// </summary>
+        private void LogDataLine(string message)
+        {
+            if (appConfig.ShowDataPreview)
+                LogMessage(message);
         }
 
         private void LogMessage(string message)

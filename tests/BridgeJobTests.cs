@@ -46,7 +46,7 @@ namespace VirtualSerialTcpBridge.Tests
                 using (var client = await listener.AcceptTcpClientAsync())
                 {
                     var stream = client.GetStream();
-                    Write(peer, "ping");
+                    peer.Write("ping");
                     Assert.Equal("ping", ReadStream(stream, 4));
                     Write(stream, "pong");
                     Assert.Equal("pong", ReadSerial(peer, 4));
@@ -73,7 +73,7 @@ namespace VirtualSerialTcpBridge.Tests
                 var stream = client.GetStream();
                 Write(stream, "down");
                 Assert.Equal("down", ReadSerial(peer, 4));
-                Write(peer, "up");
+                peer.Write("up");
                 Assert.Equal("up", ReadStream(stream, 2));
             }
         }
@@ -98,7 +98,7 @@ namespace VirtualSerialTcpBridge.Tests
             using (var sub = Start("mosquitto_sub", $"-h 127.0.0.1 -p {config.MqttPort} {login} -t /sys/p2p/{config.Imei}/sub -C 1 -W 10"))
             {
                 Thread.Sleep(1000); // time for mosquitto_sub to subscribe
-                Write(peer, "serial-up");
+                peer.Write("serial-up");
                 Assert.Equal("serial-up", sub.StandardOutput.ReadLine());
 
                 Start("mosquitto_pub", $"-h 127.0.0.1 -p {config.MqttPort} {login} -t /sys/p2p/{config.Imei}/pub -m mqtt-down").WaitForExit();

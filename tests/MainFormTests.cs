@@ -49,7 +49,7 @@ namespace VirtualSerialTcpBridge.Tests
         /// </summary>
         private void Exchange(SerialPort peer, NetworkStream stream, string up, string down)
         {
-            Write(peer, up);
+            peer.Write(up);
             Assert.Equal(up, PumpDuring(() => ReadStream(stream, up.Length)));
             Write(stream, down);
             Assert.Equal(down, PumpDuring(() => ReadSerial(peer, down.Length)));

@@ -98,8 +98,6 @@ namespace VirtualSerialTcpBridge.Tests
             return Encoding.ASCII.GetString(buffer);
         }
 
-        public static void Write(SerialPort peer, string text) => peer.Write(text);
-
         public static void Write(Stream stream, string text)
         {
             byte[] bytes = Encoding.ASCII.GetBytes(text);
