@@ -206,11 +206,15 @@ namespace VirtualSerialTcpBridge
                 catch (Exception ex)
                 {
                     // Errors after cancellation come from StopBridge closing the streams and are
-                    // ignored; any other error ends this direction for good.
+                    // ignored; any other error ends this direction, unless AutoReconnect lets the
+                    // monitor restore the port or connection: then the loop waits one reconnect
+                    // interval, so a lasting error is reported once per interval, and carries on.
                     if (!token.IsCancellationRequested)
                     {
                         OnStatusChanged?.Invoke($"串口转发错误: {ex.Message}");
-                        break;
+                        if (!config.AutoReconnect)
+                            break;
+                        await Task.Delay(config.ReconnectInterval * 1000);
                     }
                 }
             }
@@ -261,7 +265,9 @@ namespace VirtualSerialTcpBridge
                     if (!token.IsCancellationRequested)
                     {
                         OnStatusChanged?.Invoke($"TCP转发错误: {ex.Message}");
-                        break;
+                        if (!config.AutoReconnect)
+                            break;
+                        await Task.Delay(config.ReconnectInterval * 1000);
                     }
                 }
             }
@@ -322,9 +328,10 @@ namespace VirtualSerialTcpBridge
             try
             {
                 // Both client and stream are closed before a fresh ConnectTcpClient replaces them;
-                // the forwarding loops pick up the new stream through the field.
+                // the forwarding loops idle while the field is null and then pick up the new stream.
                 tcpClient?.Close();
                 tcpStream?.Close();
+                tcpStream = null;
                 await Task.Delay(2000);
                 await ConnectTcpClient();
                 OnStatusChanged?.Invoke("TCP重连成功");

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
@@ -60,6 +61,45 @@ namespace VirtualSerialTcpBridge.Tests
             SpinWait.SpinUntil(() => dataLines.Count >= 2, TimeoutMs);
             Assert.Contains(dataLines, line => line.StartsWith("串口->TCP: 4 字节") && line.Contains("HexDump:") && line.Contains("00000000: 70 69 6E 67"));
             Assert.Contains(dataLines, line => line.StartsWith("TCP->串口: 4 字节") && line.Contains("|pong"));
+        }
+
+        [Fact]
+        public async Task TcpClientBridge_WithAutoReconnect_CarriesBytesOverTheNewConnection()
+        {
+            var listener = StartListener();
+            int port = Port(listener);
+            var config = TcpConfig(port);
+            config.AutoReconnect = true;
+            config.ReconnectInterval = 1;
+            await CreateBridge(config);
+            using (var peer = OpenPeer())
+            {
+                listener.AcceptTcpClient().Close();
+                listener.Stop();
+                listener = new TcpListener(IPAddress.Loopback, port);
+                listener.Start();
+                try
+                {
+                    // Serial bytes written to the closed connection are what makes the bridge see it.
+                    var accept = listener.AcceptTcpClientAsync();
+                    SpinWait.SpinUntil(() => { peer.Write("lost"); Thread.Sleep(200); return accept.IsCompleted; }, TimeoutMs);
+                    Assert.True(accept.IsCompleted, "no reconnect");
+                    using (var client = await accept)
+                    {
+                        var stream = client.GetStream();
+                        Write(stream, "down");
+                        Assert.Equal("down", ReadSerial(peer, 4));
+                        peer.Write("up");
+                        string received = "";
+                        while (!received.EndsWith("up"))
+                            received += ReadStream(stream, 1);
+                    }
+                }
+                finally
+                {
+                    listener.Stop();
+                }
+            }
         }
 
         [Fact]
