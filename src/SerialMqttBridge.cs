@@ -260,13 +260,16 @@ namespace VirtualSerialTcpBridge
                 }
                 catch (Exception ex)
                 {
+                    // Any error other than a timeout ends the loop, unless AutoReconnect lets the
+                    // monitor reopen the port: then the loop waits one reconnect interval and
+                    // carries on with the reopened port.
                     if (!token.IsCancellationRequested)
                     {
                         OnStatusChanged?.Invoke($"串口转发错误: {ex.Message}");
+                        if (!config.AutoReconnect)
+                            break;
+                        await Task.Delay(config.ReconnectInterval * 1000);
                     }
-                    // Any error other than a timeout ends the loop for good; the monitor reopens
-                    // the port but does not restart this loop.
-                    break;
                 }
             }
         }
@@ -412,8 +415,8 @@ namespace VirtualSerialTcpBridge
         }
         
         /// <summary>
-        /// Clears IsActive first so both loops stop on their next check, then releases the port and
-        /// client. It is also called from a failed StartBridge.
+        /// Clears IsActive first so both loops stop on their next check, then releases the client and
+        /// port. It is also called from a failed StartBridge.
         /// </summary>
         public void StopBridge()
         {
@@ -422,9 +425,6 @@ namespace VirtualSerialTcpBridge
             
             try
             {
-                serialPort?.Close();
-                serialPort?.Dispose();
-                
                 if (mqttClient?.IsConnected == true)
                 {
                     var disconnectTask = mqttClient.DisconnectAsync();
@@ -437,6 +437,11 @@ namespace VirtualSerialTcpBridge
                 }
                 
                 mqttClient?.Dispose();
+                
+                // Closed last, because Close can throw once the device is gone, and the client
+                // above must be released all the same.
+                serialPort?.Close();
+                serialPort?.Dispose();
                 
                 OnStatusChanged?.Invoke($"MQTT桥接已停止: {config.ComPortName}");
             }

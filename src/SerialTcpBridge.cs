@@ -352,11 +352,12 @@ namespace VirtualSerialTcpBridge
             try
             {
                 // Each close can throw; an exception skips the remaining closes and only the error
-                // is reported.
-                serialPort?.Close();
+                // is reported. The serial port, whose Close throws once the device is gone, is
+                // closed last so the sockets are released all the same.
                 tcpStream?.Close();
                 tcpClient?.Close();
                 tcpListener?.Stop();
+                serialPort?.Close();
                 
                 OnStatusChanged?.Invoke($"TCP桥接已停止: {config.ComPortName}");
             }
