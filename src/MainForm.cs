@@ -30,6 +30,7 @@ namespace VirtualSerialTcpBridge
         private CheckBox showHexDumpCheckBox;
         private Button clearLogButton;
         private System.Windows.Forms.Timer portRefreshTimer;
+        private string adminStatusSuffix;
 
         public MainForm()
         {
@@ -192,8 +193,8 @@ namespace VirtualSerialTcpBridge
         private void RefreshPortsDisplay()
         {
             var availablePorts = serialManager.GetAvailablePorts();
-            // Title is rewritten from scratch here, which drops the admin suffix that
-            // CheckAdminStatus appended at startup.
+            // Title is rewritten from scratch here; the admin suffix that CheckAdminStatus chose at
+            // startup is appended again at the end.
             this.Text = $"Ixvolio虚拟串口TCP/MQTT桥接管理器 v3.0 - 可用串口: {availablePorts.Length}个";
             
             // GetActiveBridges is called twice; the active and total counts come from two separate
@@ -205,19 +206,20 @@ namespace VirtualSerialTcpBridge
             {
                 this.Text += $" - 活动桥接: {activeBridges}/{totalBridges}";
             }
+            this.Text += adminStatusSuffix;
         }
 
         private void CheckAdminStatus()
         {
             if (!AdminHelper.IsRunAsAdmin())
             {
-                this.Text += " [警告：未以管理员身份运行]";
+                this.Text += adminStatusSuffix = " [警告：未以管理员身份运行]";
                 LogMessage("⚠️ 警告：程序未以管理员身份运行，串口操作可能失败！");
                 LogMessage("💡 建议：右键程序图标选择\"以管理员身份运行\"");
             }
             else
             {
-                this.Text += " [管理员模式]";
+                this.Text += adminStatusSuffix = " [管理员模式]";
                 LogMessage("✓ 程序已以管理员身份运行");
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.IO.Ports;
 using System.Linq;
 using System.Windows.Forms;
 
@@ -101,7 +102,7 @@ namespace VirtualSerialTcpBridge
             };
             
             var refreshButton = new Button { Text = "刷新", Location = new Point(175, 21), Width = 50, Height = 25 };
-            refreshButton.Click += (s, e) => RefreshPortComboBox();
+            refreshButton.Click += (s, e) => AvailablePorts = SerialPort.GetPortNames();
             
             var baudLabel = new Label { Text = "波特率:", Location = new Point(230, 25), Width = 60 };
             baudRateComboBox = new ComboBox
