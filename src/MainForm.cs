@@ -1,11 +1,7 @@
 using System;
 using System.Drawing;
-using System.IO.Ports;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using MQTTnet.Client;
-using Newtonsoft.Json;
 using System.Linq;
 
 namespace VirtualSerialTcpBridge

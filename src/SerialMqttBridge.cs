@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using MQTTnet;
 using MQTTnet.Client;
 using System.Linq;
-using System.Net.Sockets;
 
 namespace VirtualSerialTcpBridge
 {

@@ -2,11 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
-using System.Net.Sockets;
 using System.Threading.Tasks;
-using MQTTnet;
-using MQTTnet.Protocol;
-using Newtonsoft.Json;
 
 namespace VirtualSerialTcpBridge
 {
