@@ -271,14 +271,14 @@ namespace VirtualSerialTcpBridge
                             bridge.OnDataReceived += LogDataLine;
                             
                             UpdateBridgeList();
-                            LogMessage($"✓ TCP桥接创建成功！");
+                            LogMessage("✓ TCP桥接创建成功！");
                             // Saving after each successful add keeps SavedBridges matching the
                             // live bridges for the next startup restore.
                             SaveCurrentConfig();
                         }
                         else
                         {
-                            LogMessage($"✗ TCP桥接创建失败");
+                            LogMessage("✗ TCP桥接创建失败");
                         }
                     }
                 }
@@ -309,12 +309,12 @@ namespace VirtualSerialTcpBridge
                             bridge.OnDataReceived += LogDataLine;
                             
                             UpdateBridgeList();
-                            LogMessage($"✓ MQTT桥接创建成功！");
+                            LogMessage("✓ MQTT桥接创建成功！");
                             SaveCurrentConfig();
                         }
                         else
                         {
-                            LogMessage($"✗ MQTT桥接创建失败");
+                            LogMessage("✗ MQTT桥接创建失败");
                         }
                     }
                 }
@@ -373,7 +373,7 @@ namespace VirtualSerialTcpBridge
         /// Log lines are written before restoring so the user sees what is attempted even if
         /// creation hangs or fails.
         /// </summary>
-        private async System.Threading.Tasks.Task RestoreBridges()
+        private async Task RestoreBridges()
         {
             try
             {
@@ -494,8 +494,7 @@ namespace VirtualSerialTcpBridge
             // 限制日志行数，使用配置中的设置
             if (logTextBox.Lines.Length > appConfig.MaxLogLines)
             {
-                var lines = logTextBox.Lines;
-                logTextBox.Text = string.Join("\r\n", lines.Skip(100));
+                logTextBox.Text = string.Join("\r\n", logTextBox.Lines.Skip(100));
             }
         }
 

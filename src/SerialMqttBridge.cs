@@ -173,7 +173,7 @@ namespace VirtualSerialTcpBridge
                 // 连接事件
                 mqttClient.ConnectedAsync += async (e) =>
                 {
-                    OnStatusChanged?.Invoke($"MQTT连接成功");
+                    OnStatusChanged?.Invoke("MQTT连接成功");
                     
                     try
                     {
