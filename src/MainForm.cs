@@ -173,14 +173,14 @@ namespace VirtualSerialTcpBridge
 
             // Docking is resolved in reverse order of addition, so the list box (added last) takes
             // the left edge, the splitter sits beside it, and the log box fills the rest.
-            var rightPanel = new Panel { Dock = DockStyle.Fill };
-            rightPanel.Controls.Add(logTextBox);
-            rightPanel.Controls.Add(splitter);
-            rightPanel.Controls.Add(bridgeListBox);
+            var fillPanel = new Panel { Dock = DockStyle.Fill };
+            fillPanel.Controls.Add(logTextBox);
+            fillPanel.Controls.Add(splitter);
+            fillPanel.Controls.Add(bridgeListBox);
 
             // The top panel is added after the fill panel so it docks first and the fill panel
             // takes the space below it.
-            mainTab.Controls.Add(rightPanel);
+            mainTab.Controls.Add(fillPanel);
             mainTab.Controls.Add(topPanel);
             
             mainTabControl.TabPages.Add(mainTab);
