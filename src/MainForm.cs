@@ -124,9 +124,9 @@ namespace VirtualSerialTcpBridge
             settingsButton = new Button { Text = "设置", Location = new Point(400, 15), Width = 60, Height = 30, BackColor = Color.LightBlue };
             settingsButton.Click += SettingsButton_Click;
             
-                            // 第二行设置选项
-                showHexDumpCheckBox = new CheckBox { Text = "HexDump格式", Location = new Point(10, 50), Width = 120, Checked = appConfig.ShowHexDump };
-                showHexDumpCheckBox.CheckedChanged += ShowHexDumpCheckBox_CheckedChanged;
+            // 第二行设置选项
+            showHexDumpCheckBox = new CheckBox { Text = "HexDump格式", Location = new Point(10, 50), Width = 120, Checked = appConfig.ShowHexDump };
+            showHexDumpCheckBox.CheckedChanged += ShowHexDumpCheckBox_CheckedChanged;
             
             clearLogButton = new Button { Text = "清空日志", Location = new Point(140, 47), Width = 80, Height = 25 };
             clearLogButton.Click += (s, e) => logTextBox.Clear();
