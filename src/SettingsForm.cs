@@ -306,8 +306,7 @@ namespace VirtualSerialTcpBridge
             {
                 try
                 {
-                    // UseShellExecute is required on .NET 8 for Process.Start to open a URL in the
-                    // default browser.
+                    // UseShellExecute lets Process.Start hand the URL to the default browser.
                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo()
                     {
                         FileName = "http://com0com.sourceforge.net/",
