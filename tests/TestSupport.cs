@@ -10,7 +10,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using VirtualSerialTcpBridge;
 using Xunit;
 
 // The tests share one serial pair and one broker, so they run one at a time.
